@@ -133,7 +133,7 @@ namespace XNetFramework
                     }
                 }
                 else
-                    WrapProtocol.SendTo(_Socket, msg, _Remote, needConfirm, clientID);
+                    WrapProtocol.SendTo(_Socket, p, _Remote);
             }
             catch (Exception e)
             {
