@@ -115,9 +115,10 @@ namespace XNetFramework
                     var key = remote.ToString();
                     bool isNewClient = false;
                     bool isValidProtocol;
+                    string clientID = null;
                     try
                     {
-                        ProtocolParser.Parse(data, recv);
+                        clientID = ProtocolParser.Parse(data, recv).ClientID;
                         isValidProtocol = true;
                     }
                     catch
@@ -135,7 +136,7 @@ namespace XNetFramework
                                 var index = key.IndexOf(':');
                                 var ip = key.Substring(0, index);
                                 var port = key.Substring(index + 1, key.Length - index - 1);
-                                _DicOnlineClient.Add(key, new OnLineClient { ClientKey = key, OnLineTime = DateTime.Now, LastAccessTime = DateTime.Now, IP = ip, Port = Convert.ToInt32(port) });
+                                _DicOnlineClient.Add(key, new OnLineClient { ClientKey = key, OnLineTime = DateTime.Now, LastAccessTime = DateTime.Now, IP = ip, Port = Convert.ToInt32(port), ClientID = clientID });
                                 isNewClient = true;
                             }
                             else
