@@ -174,7 +174,6 @@ namespace XNetFramework
                                 }
                             }
                         }
-                        Thread.Sleep(10);
                     }
                     catch (Exception e)
                     {
@@ -184,6 +183,7 @@ namespace XNetFramework
                             _NeedConfirmMsg.Remove(_NeedConfirmMsg[0]);
                     }
                 }
+                Thread.Sleep(10);
             }
         }
 
