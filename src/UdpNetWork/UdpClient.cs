@@ -60,8 +60,8 @@ namespace XNetFramework
         {
             _ClientID = clientID;
             RecevieDatax += UdpClient_RecevieDatax;
-            _Remote = (EndPoint)(_Sender);
             _Ipep = new IPEndPoint(IPAddress.Parse(ip), port);
+            _Remote = _Ipep;
         }
         #endregion
         

@@ -97,6 +97,19 @@ public class UdpTests
     }
 
     [Fact]
+    public void MessagesSentRightAfterStartReachServer()
+    {
+        var server = Net.StartServer();
+        var got = new ConcurrentQueue<string>();
+        server.RecevieData += (headerType, msg, sender, clientID) => got.Enqueue(msg);
+        var client = new UdpClient("127.0.0.1", server.Port, "alice");
+        client.Start();
+        client.SendMsg("early");
+        client.SendMsg("early confirmed", true);
+        Assert.True(Net.Until(() => got.Count == 2));
+    }
+
+    [Fact]
     public void ServerSendsToClientByKey()
     {
         var link = new Link();
