@@ -183,7 +183,7 @@ namespace XNetFramework
                             _NeedConfirmMsg.Remove(_NeedConfirmMsg[0]);
                     }
                 }
-                Thread.Sleep(10);
+                Thread.Sleep(100);
             }
         }
 

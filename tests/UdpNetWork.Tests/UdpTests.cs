@@ -119,7 +119,7 @@ public class UdpTests
     }
 
     [Fact]
-    public void UnacknowledgedMessageFailsAfterTenCopies()
+    public void ConfirmedMessageWaitsForSlowAckAndFailsAfterTenCopies()
     {
         var server = Net.StartServer();
         string key = null;
@@ -130,9 +130,17 @@ public class UdpTests
         using var peer = Net.PlainSocket();
         peer.SendTo(WrapProtocol.GetSyn("raw"), Net.At(server));
         Assert.True(Net.Until(() => key != null));
+        var buffer = new byte[4096];
+        peer.Receive(buffer); // the Ack of the Syn
+
+        server.SendMsgToClient(key, "slow", true);
+        var guid = ProtocolParser.Parse(buffer, peer.Receive(buffer)).GUID;
+        Thread.Sleep(200);
+        WrapProtocol.SendAck(peer, Net.At(server), guid);
+        Thread.Sleep(1500);
+        Assert.Null(failed);
 
         server.SendMsgToClient(key, "lost", true);
-        var buffer = new byte[4096];
         int copies = 0;
         try
         {
