@@ -131,7 +131,8 @@ namespace XNetFramework
                 }
                 catch
                 {
-
+                    if (i == 4)
+                        IsConnected = ConnectionStatus.Disconnected;
                 }
             }
             

@@ -199,6 +199,21 @@ public class OffLineTests
     }
 }
 
+public class HandshakeTests
+{
+    [Fact]
+    public void UnansweredHandshakeEndsDisconnected()
+    {
+        using var peer = Net.PlainSocket();
+        var client = new UdpClient("127.0.0.1", Net.Port(peer), "alice");
+        var states = new ConcurrentQueue<UdpClient.ConnectionStatus>();
+        client.ConnectedStateChanged += states.Enqueue;
+        client.Start();
+        Assert.True(Net.Until(() => states.Contains(UdpClient.ConnectionStatus.Disconnected), 25000));
+        Assert.Equal(new[] { UdpClient.ConnectionStatus.Connecting, UdpClient.ConnectionStatus.Disconnected }, states);
+    }
+}
+
 public class HeartbeatTests
 {
     [Fact]
