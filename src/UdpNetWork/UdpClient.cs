@@ -50,7 +50,8 @@ namespace XNetFramework
         public event RecevieDataEventHadler RecevieData;
         void UdpClient_RecevieDatax(ProtocolHeaderType headerType, string msg, EndPoint ipE, string clientID)
         {
-            RecevieData(headerType, msg, ipE, clientID);
+            if (RecevieData != null)
+                RecevieData(headerType, msg, ipE, clientID);
         }
         #endregion
 
@@ -70,7 +71,8 @@ namespace XNetFramework
         #region 发送消息
         private void UdpClient_RecevieDatax(ProtocolHeaderType headerType, string msg, string clientID)
         {
-            RecevieData(headerType, msg, null, clientID);
+            if (RecevieData != null)
+                RecevieData(headerType, msg, null, clientID);
         }
         public void SendMsg(string msg)
         {
@@ -125,7 +127,7 @@ namespace XNetFramework
                     byte[] data = new byte[4096];
                     int recv = _Socket.ReceiveFrom(data, ref _Remote);
                     var p = ProtocolParser.Parse(data, recv);
-                    if (p.Header != ProtocolHeaderType.Ack)
+                    if (p.Header != ProtocolHeaderType.Ack && RecevieData != null)
                         RecevieData(p.Header, p.Content, _Remote, p.ClientID);
                     break;
                 }

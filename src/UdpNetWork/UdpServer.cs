@@ -20,7 +20,8 @@ namespace XNetFramework
 
         void UdpServer_RecevieDatax(ProtocolHeaderType headerType, string msg, EndPoint ipE, string clientID)
         {
-            RecevieData(headerType, msg, ipE, clientID);
+            if (RecevieData != null)
+                RecevieData(headerType, msg, ipE, clientID);
         }
         #endregion
         #region Variable

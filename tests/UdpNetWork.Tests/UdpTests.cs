@@ -110,6 +110,21 @@ public class UdpTests
     }
 
     [Fact]
+    public void ServerWithoutReceiveHandlerAddsClientWithoutError()
+    {
+        var server = Net.StartServer();
+        var errors = new ConcurrentQueue<Exception>();
+        server.ProcException = errors.Enqueue;
+        string added = null;
+        server.ClientAdd += (client, clientID) => added = clientID;
+        using var peer = Net.PlainSocket();
+        peer.SendTo(WrapProtocol.Wrap(ProtocolHeaderType.Text, "hi", "raw"), Net.At(server));
+        Assert.True(Net.Until(() => added != null || !errors.IsEmpty));
+        Assert.Equal("raw", added);
+        Assert.Empty(errors);
+    }
+
+    [Fact]
     public void ServerSendsToClientByKey()
     {
         var link = new Link();
