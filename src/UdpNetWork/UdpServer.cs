@@ -112,7 +112,15 @@ namespace XNetFramework
                     byte[] data = new byte[4096];
                     IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
                     EndPoint remote = (EndPoint)(sender);
-                    int recv = _Socket.ReceiveFrom(data, ref remote);
+                    int recv;
+                    try
+                    {
+                        recv = _Socket.ReceiveFrom(data, ref remote);
+                    }
+                    catch (SocketException)
+                    {
+                        continue;
+                    }
                     var key = remote.ToString();
                     bool isNewClient = false;
                     bool isValidProtocol;
