@@ -127,8 +127,8 @@ namespace XNetFramework
                     byte[] data = new byte[4096];
                     int recv = _Socket.ReceiveFrom(data, ref _Remote);
                     var p = ProtocolParser.Parse(data, recv);
-                    if (p.Header != ProtocolHeaderType.Ack && RecevieData != null)
-                        RecevieData(p.Header, p.Content, _Remote, p.ClientID);
+                    if (p.Header != ProtocolHeaderType.Ack)
+                        UdpClient_RecevieDatax(p.Header, p.Content, _Remote, p.ClientID);
                     break;
                 }
                 catch
