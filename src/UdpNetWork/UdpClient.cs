@@ -114,9 +114,7 @@ namespace XNetFramework
         }
         private void ThreadStart()
         {
-            int time=(int)_Socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout);
             _Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);
-            time = (int)_Socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout);
 
             for (int i = 0; i < 5; i++)
             {
