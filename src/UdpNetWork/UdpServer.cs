@@ -60,9 +60,7 @@ namespace XNetFramework
             }
             var ipep = new IPEndPoint(IPAddress.Parse(client.IP), client.Port);
 
-            EndPoint _Touser = ipep;
-
-            SendMsg(headerType,_Touser, msg, needConfirm);
+            SendMsg(headerType, ipep, msg, needConfirm);
         }
         public void OnlineCheck()
         {
@@ -86,7 +84,7 @@ namespace XNetFramework
                         _DicOnlineClient.Remove(ip);
                     }
                 }
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
         }
 
@@ -110,8 +108,7 @@ namespace XNetFramework
                 while (true)
                 {
                     byte[] data = new byte[4096];
-                    IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                    EndPoint remote = (EndPoint)(sender);
+                    EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
                     int recv;
                     try
                     {
